@@ -15,14 +15,14 @@ namespace OneNoteSearch.Features
         private const int MOD_SHIFT   = 0x0004;
 
         /// <summary>
-        /// Default CreateParams give a hidden, captionless window. It exists only to receive
-        /// WM_HOTKEY.
+        /// CreateParams with an empty caption give a hidden, captionless window. It exists only to
+        /// receive WM_HOTKEY.
         /// </summary>
         private sealed class HotkeyWindow : System.Windows.Forms.NativeWindow, System.IDisposable
         {
             public HotkeyWindow()
             {
-                CreateHandle(new System.Windows.Forms.CreateParams());
+                CreateHandle(new System.Windows.Forms.CreateParams { Caption = string.Empty });
             }
 
             protected override void WndProc(ref System.Windows.Forms.Message m)

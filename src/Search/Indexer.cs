@@ -14,7 +14,7 @@ namespace OneNoteSearch.Search {
     /// <summary>Sole owner of the OneNote COM session. All reads are serial and bounded.</summary>
     internal sealed class Indexer {
         private static readonly Indexer _instance = new Indexer(
-            () => new OneNote.OneNoteIndexSource(), SearchSettings.Load);
+            () => new OneNoteIndexSource(), SearchSettings.Load);
 
         private readonly object _gate = new object();
         private readonly ManualResetEventSlim _wake = new ManualResetEventSlim(false);

@@ -1,6 +1,6 @@
 using System;
 using OneNoteSearch.Logging;
-using OneNoteSearch.Onenote;
+using OneNoteSearch.OneNote;
 using OneNoteSearch.Settings;
 
 namespace OneNoteSearch.Search

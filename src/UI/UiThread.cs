@@ -34,6 +34,17 @@ namespace OneNoteSearch.UI
                 new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         }
 
+        // Posts through the anchor, so work reaches this pump's thread. Mono's
+        // WindowsFormsSynchronizationContext sends every post to the first thread that created one,
+        // which may be the host's or an earlier pump's.
+        private sealed class AnchorContext : SynchronizationContext
+        {
+            private readonly Control _anchor;
+            internal AnchorContext(Control anchor) { _anchor = anchor; }
+            public override void Post(SendOrPostCallback d, object state) { _anchor.BeginInvoke(d, state); }
+            public override void Send(SendOrPostCallback d, object state) { _anchor.Invoke(d, state); }
+        }
+
         private static Session _session;
         private static bool _enabled;
         private static Task _lastShutdown = Task.CompletedTask;
@@ -94,7 +105,7 @@ namespace OneNoteSearch.UI
                     // Reading Handle creates the window now, on this thread, so it can own dialogs
                     // before Application.Run starts.
                     var handle = form.Handle;
-                    var context = new WindowsFormsSynchronizationContext();
+                    var context = new AnchorContext(form);
                     SynchronizationContext.SetSynchronizationContext(context);
                     // Setting Context and draining Pending in one lock means no Post can enqueue
                     // after the drain, so queued actions run in arrival order. A Shutdown that
