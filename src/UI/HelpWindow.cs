@@ -56,7 +56,7 @@ namespace OneNoteSearch.UI
             var nav = new Panel { Dock = DockStyle.Fill, BackColor = UiStyle.Surface, Padding = new Padding(12), Margin = new Padding(0, 0, 12, 0) };
             _contents = new ListBox { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackColor = UiStyle.Surface, ForeColor = UiStyle.Ink, ItemHeight = 24 };
             for (int i = 0; i < Sections.GetLength(0); i++)
-                _contents.Items.Add((Sections[i, 1] != null && Sections[i, 1].StartsWith("feat_") ? "    " : "") + Loc.S(Sections[i, 0]));
+                _contents.Items.Add((Sections[i, 0].StartsWith("Help.Feature") && Sections[i, 0] != "Help.Features" ? "    " : "") + Loc.S(Sections[i, 0]));
             _contents.SelectedIndexChanged += (s, e) => ShowSection(_contents.SelectedIndex);
             var contentsLabel = UiStyle.Label(Loc.S("Help.Contents"), 10, true);
             contentsLabel.Dock = DockStyle.Top; contentsLabel.ForeColor = UiStyle.Muted;

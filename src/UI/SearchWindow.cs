@@ -215,24 +215,28 @@ namespace OneNoteSearch.UI
         /// </summary>
         private static void DrawSnippet(Graphics g, SearchResult result, Font font, Rectangle area, bool selected)
         {
-            string snippet = (result.Snippet ?? "").Replace('\n', ' ').Replace('\r', ' ').Replace(' ', '\u00A0');
+            string snippet = (result.Snippet ?? "").Replace('\n', ' ').Replace('\r', ' ');
             var marked = new bool[snippet.Length];
             foreach (var (start, length) in result.Highlights ?? new (int, int)[0])
                 for (int i = Math.Max(0, start); i < Math.Min(snippet.Length, start + length); i++) marked[i] = true;
-            var flags = TextFormatFlags.NoPadding | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix;
-            int x = area.Left;
-            for (int runStart = 0; runStart < snippet.Length && x < area.Right;)
+            // Trailing spaces are measured, so runs join without losing the space between them.
+            using (var format = (StringFormat)StringFormat.GenericTypographic.Clone())
             {
-                int runEnd = runStart;
-                while (runEnd < snippet.Length && marked[runEnd] == marked[runStart]) runEnd++;
-                string run = snippet.Substring(runStart, runEnd - runStart);
-                int width = TextRenderer.MeasureText(g, run, font, area.Size, flags).Width;
-                var box = new Rectangle(x, area.Top, Math.Min(width, area.Right - x), area.Height);
-                if (marked[runStart])
-                    using (var mark = new SolidBrush(selected ? UiStyle.Surface : UiStyle.Tint)) g.FillRectangle(mark, box);
-                TextRenderer.DrawText(g, run, font, box, marked[runStart] ? UiStyle.Accent : UiStyle.Ink, flags);
-                x += width;
-                runStart = runEnd;
+                format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap;
+                float x = area.Left;
+                for (int runStart = 0; runStart < snippet.Length && x < area.Right;)
+                {
+                    int runEnd = runStart;
+                    while (runEnd < snippet.Length && marked[runEnd] == marked[runStart]) runEnd++;
+                    string run = snippet.Substring(runStart, runEnd - runStart);
+                    float width = g.MeasureString(run, font, PointF.Empty, format).Width;
+                    var box = new RectangleF(x, area.Top, Math.Min(width, area.Right - x), area.Height);
+                    if (marked[runStart])
+                        using (var mark = new SolidBrush(selected ? UiStyle.Surface : UiStyle.Tint)) g.FillRectangle(mark, box);
+                    using (var ink = new SolidBrush(marked[runStart] ? UiStyle.Accent : UiStyle.Ink)) g.DrawString(run, font, ink, box, format);
+                    x += width;
+                    runStart = runEnd;
+                }
             }
         }
 
