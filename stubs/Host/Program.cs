@@ -26,8 +26,6 @@ namespace OneNoteHost
 
     internal sealed class HostForm : Form
     {
-        private const int WM_HOTKEY = 0x0312;
-
         private readonly FlowLayoutPanel _ribbon = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 64, Padding = new Padding(8), BackColor = Color.FromArgb(119, 25, 170) };
         private readonly Label _pageTitle = new Label { Dock = DockStyle.Top, Height = 44, Font = new Font(FontFamily.GenericSansSerif, 16F), Padding = new Padding(12, 8, 12, 0) };
         private readonly TextBox _pageText = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None };
@@ -121,27 +119,13 @@ namespace OneNoteHost
             int modifiers = (e.Alt ? 1 : 0) | (e.Control ? 2 : 0) | (e.Shift ? 4 : 0);
             IntPtr window;
             int id;
-            if (modifiers != 0 && FindHotKey(modifiers, (int)e.KeyCode, out window, out id))
+            if (modifiers != 0 && Hotkeys.FindHotKey(modifiers, (int)e.KeyCode, out window, out id))
             {
-                PostMessage(window, WM_HOTKEY, new IntPtr(id), new IntPtr(modifiers | ((int)e.KeyCode << 16)));
+                Hotkeys.PostHotkey(window, id, modifiers, (int)e.KeyCode);
                 e.Handled = true; e.SuppressKeyPress = true;
                 return;
             }
             base.OnKeyDown(e);
-        }
-
-        [DllImport("user32.dll")]
-        private static extern bool FindHotKey(int modifiers, int vk, out IntPtr window, out int id);
-
-        // Mono's own message queue delivers the message to the window's thread.
-        private static void PostMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam)
-        {
-            var forms = typeof(Form).Assembly;
-            var msg = forms.GetType("System.Windows.Forms.Msg", true);
-            var post = forms.GetType("System.Windows.Forms.XplatUI", true).GetMethod("PostMessage",
-                BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null,
-                new[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null);
-            post.Invoke(null, new object[] { window, Enum.ToObject(msg, message), wParam, lParam });
         }
 
         private sealed class RibbonControl : IRibbonControl
@@ -159,6 +143,27 @@ namespace OneNoteHost
             {
                 if (_form.IsHandleCreated && !_form.IsDisposed) _form.BeginInvoke((Action)_form.Relabel);
             }
+        }
+    }
+
+    // Turns a key combination pressed in the host into WM_HOTKEY for the window that registered it.
+    internal static class Hotkeys
+    {
+        private const int WM_HOTKEY = 0x0312;
+
+        [DllImport("user32.dll")]
+        internal static extern bool FindHotKey(int modifiers, int vk, out IntPtr window, out int id);
+
+        // WM_HOTKEY as Windows sends it: the id in wParam, modifiers and key in lParam. Mono's own
+        // message queue delivers it to the thread of the window.
+        internal static void PostHotkey(IntPtr window, int id, int modifiers, int vk)
+        {
+            var forms = typeof(Form).Assembly;
+            var msg = forms.GetType("System.Windows.Forms.Msg", true);
+            var post = forms.GetType("System.Windows.Forms.XplatUI", true).GetMethod("PostMessage",
+                BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null,
+                new[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null);
+            post.Invoke(null, new object[] { window, Enum.ToObject(msg, WM_HOTKEY), new IntPtr(id), new IntPtr(modifiers | (vk << 16)) });
         }
     }
 }
