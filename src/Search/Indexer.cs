@@ -66,7 +66,8 @@ namespace OneNoteSearch.Search {
             }
         }
 
-        public void NotifyReconnected() { }
+        // A new connection to the host ends the wait for a reconnect.
+        public void NotifyReconnected() { lock (_gate) _reconnectRequired = false; }
 
         public void RebuildAll() {
             Request(refresh: true, retry: true, reload: false);
