@@ -39,7 +39,7 @@ namespace OneNoteSearch.UI
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new Size(820, 560);
             MinimumSize = new Size(600, 420);
-            StartPosition = FormStartPosition.CenterParent;
+            StartPosition = FormStartPosition.CenterScreen;
             ShowInTaskbar = false; ShowIcon = false; MinimizeBox = false;
 
             var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 3, Padding = new Padding(18) };
