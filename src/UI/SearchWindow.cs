@@ -92,14 +92,9 @@ namespace OneNoteSearch.UI
             _placeholder.BringToFront();
             Controls.Add(top);
 
-            var hint = UiStyle.Label(Loc.S("Search.Hint"), 9, false);
-            hint.AutoSize = false; hint.Dock = DockStyle.Bottom; hint.Height = 28; hint.ForeColor = UiStyle.Muted;
-            hint.Padding = new Padding(18, 4, 18, 4); hint.Margin = Padding.Empty; hint.BackColor = UiStyle.Canvas;
-            _status = UiStyle.Label("", 9, false);
-            _status.AutoSize = false; _status.Dock = DockStyle.Bottom; _status.Height = 28; _status.ForeColor = UiStyle.Accent;
-            _status.Padding = new Padding(18, 6, 18, 2); _status.Margin = Padding.Empty; _status.BackColor = UiStyle.Canvas;
+            _status = Footer("", UiStyle.Accent, new Padding(18, 6, 18, 2));
             Controls.Add(_status);
-            Controls.Add(hint);
+            Controls.Add(Footer(Loc.S("Search.Hint"), UiStyle.Muted, new Padding(18, 4, 18, 4)));
 
             // Raised on the indexer thread; the query runs again on the UI thread.
             _indexUpdated = () => UiThread.Post(() => { if (!IsDisposed) RunQuery(); });
@@ -108,6 +103,15 @@ namespace OneNoteSearch.UI
             _statusTimer.Tick += (s, e) => { if (Visible) RefreshStatus(); };
             _statusTimer.Start();
             Shown += (s, e) => UiStyle.RoundWindow(this);
+        }
+
+        // A line of the bottom strip: the status line or the key hint.
+        private static Label Footer(string text, Color color, Padding padding)
+        {
+            var label = UiStyle.Label(text, 9, false);
+            label.AutoSize = false; label.Dock = DockStyle.Bottom; label.Height = 28; label.ForeColor = color;
+            label.Padding = padding; label.Margin = Padding.Empty; label.BackColor = UiStyle.Canvas;
+            return label;
         }
 
         private void RunQuery()

@@ -128,12 +128,6 @@ namespace OneNoteHost
             base.OnKeyDown(e);
         }
 
-        private sealed class RibbonControl : IRibbonControl
-        {
-            public RibbonControl(string id) { Id = id; }
-            public string Id { get; private set; }
-        }
-
         // Invalidate reads the labels again on the host's thread.
         private sealed class RibbonUI : IRibbonUI
         {
@@ -144,6 +138,13 @@ namespace OneNoteHost
                 if (_form.IsHandleCreated && !_form.IsDisposed) _form.BeginInvoke((Action)_form.Relabel);
             }
         }
+    }
+
+    // The control a ribbon callback is told about: just its id.
+    internal sealed class RibbonControl : IRibbonControl
+    {
+        public RibbonControl(string id) { Id = id; }
+        public string Id { get; private set; }
     }
 
     // Turns a key combination pressed in the host into WM_HOTKEY for the window that registered it.

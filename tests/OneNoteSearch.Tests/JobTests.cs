@@ -243,12 +243,6 @@ namespace OneNoteSearch.Tests
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         private static extern bool UnregisterHotKey(IntPtr window, int id);
 
-        private sealed class RibbonControl : IRibbonControl
-        {
-            public RibbonControl(string id) { Id = id; }
-            public string Id { get; private set; }
-        }
-
         private sealed class CountingRibbon : IRibbonUI
         {
             public int Invalidated;
