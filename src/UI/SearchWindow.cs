@@ -21,6 +21,7 @@ namespace OneNoteSearch.UI
         private readonly Label _placeholder;
         private readonly ListBox _results;
         private readonly Label _status;
+        private readonly Label _hint;
         private readonly System.Windows.Forms.Timer _statusTimer;
         private readonly Action _indexUpdated;
         private IReadOnlyList<SearchResult> _shown = new SearchResult[0];
@@ -31,6 +32,9 @@ namespace OneNoteSearch.UI
             if (_instance == null || _instance.IsDisposed) _instance = new SearchWindow();
             var window = _instance;
             window._maxResults = SearchSettings.Load().MaxResults;
+            // The strings follow the language, which may have changed since the panel was made.
+            window._placeholder.Text = Loc.S("Search.Placeholder");
+            window._hint.Text = Loc.S("Search.Hint");
             if (!window.Visible)
             {
                 if (window.Owner == null && UiThread.Anchor is Form anchor) window.Owner = anchor;
@@ -84,7 +88,7 @@ namespace OneNoteSearch.UI
 
             var top = new Panel { Dock = DockStyle.Top, Height = 60, Padding = new Padding(18, 16, 18, 8), BackColor = UiStyle.Surface };
             _query = new TextBox { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, Font = UiStyle.Font(14F), ForeColor = UiStyle.Ink, BackColor = UiStyle.Surface };
-            _placeholder = new Label { Text = Loc.S("Search.Placeholder"), AutoSize = false, Dock = DockStyle.Fill, ForeColor = UiStyle.Muted, Font = UiStyle.Font(11F), UseMnemonic = false, TextAlign = ContentAlignment.MiddleLeft };
+            _placeholder = new Label { AutoSize = false, Dock = DockStyle.Fill, ForeColor = UiStyle.Muted, Font = UiStyle.Font(11F), UseMnemonic = false, TextAlign = ContentAlignment.MiddleLeft };
             _placeholder.Click += (s, e) => _query.Focus();
             _query.TextChanged += (s, e) => { _placeholder.Visible = _query.TextLength == 0; RunQuery(); };
             top.Controls.Add(_query);
@@ -94,7 +98,8 @@ namespace OneNoteSearch.UI
 
             _status = Footer("", UiStyle.Accent, new Padding(18, 6, 18, 2));
             Controls.Add(_status);
-            Controls.Add(Footer(Loc.S("Search.Hint"), UiStyle.Muted, new Padding(18, 4, 18, 4)));
+            _hint = Footer("", UiStyle.Muted, new Padding(18, 4, 18, 4));
+            Controls.Add(_hint);
 
             // Raised on the indexer thread; the query runs again on the UI thread.
             _indexUpdated = () => UiThread.Post(() => { if (!IsDisposed) RunQuery(); });
@@ -223,10 +228,11 @@ namespace OneNoteSearch.UI
             var marked = new bool[snippet.Length];
             foreach (var (start, length) in result.Highlights ?? new (int, int)[0])
                 for (int i = Math.Max(0, start); i < Math.Min(snippet.Length, start + length); i++) marked[i] = true;
-            // Trailing spaces are measured, so runs join without losing the space between them.
+            // Trailing spaces are measured, so runs join without losing the space between them; the
+            // typographic format's NoClip is cleared, so the last run stops at the margin.
             using (var format = (StringFormat)StringFormat.GenericTypographic.Clone())
             {
-                format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap;
+                format.FormatFlags = (format.FormatFlags | StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap) & ~StringFormatFlags.NoClip;
                 float x = area.Left;
                 for (int runStart = 0; runStart < snippet.Length && x < area.Right;)
                 {
