@@ -111,6 +111,13 @@ namespace OneNoteSearch.Tests
                 });
                 Assert.False(visible);
                 HostSession.WaitFor(() => session.ShownTitle == "Annual Report Draft");
+                LocalizationManager.SetLanguage("zh");
+                var footer = HostSession.OnUi(() =>
+                {
+                    OpenSearchCommand.Execute();
+                    return Application.OpenForms.OfType<SearchWindow>().Single().Controls.OfType<Label>().Select(l => l.Text).ToList();
+                });
+                Assert.Contains("↑↓ 选择  Enter 跳转  Ctrl+Enter 跳转并保留窗口  Esc 关闭", footer);
             }
         }
 
