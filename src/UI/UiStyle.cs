@@ -103,8 +103,10 @@ namespace OneNoteSearch.UI
     {
         internal SurfacePanel()
         {
-            // Double buffering avoids flicker when the border is redrawn on resize.
+            // Double buffering avoids flicker when the border is redrawn on resize. ResizeRedraw
+            // repaints the whole card then, so the old right and bottom lines do not stay behind.
             DoubleBuffered = true;
+            ResizeRedraw = true;
             BackColor = UiStyle.Surface;
             Padding = new Padding(20);
         }
