@@ -107,7 +107,8 @@ namespace OneNoteSearch.Features
             if (!parsed)
             {
                 Logging.Logger.Warn("HotkeyRouter: unparseable hotkey '" + spec + "', trying Ctrl+Alt+F");
-                parsed = TryParseHotkey("Ctrl+Alt+F", out mod, out vk);
+                spec = "Ctrl+Alt+F";
+                parsed = TryParseHotkey(spec, out mod, out vk);
             }
             string specForRegistration = spec;
             int modForRegistration = mod;
