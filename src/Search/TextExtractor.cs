@@ -88,11 +88,11 @@ namespace OneNoteSearch.Search
             }
 
             XElement titleContainer = root.Element(XName.Get("Title", OneNoteNs));
-            // Title text is skipped here because the title is already taken from the name
+            // Title text is skipped here only when the title is already taken from the name
             // attribute.
             foreach (XElement t in root.Descendants(XName.Get("T", OneNoteNs)))
             {
-                if (titleContainer != null && t.Ancestors(XName.Get("Title", OneNoteNs)).Any())
+                if (titleContainer != null && !string.IsNullOrWhiteSpace(attributeTitle) && t.Ancestors(XName.Get("Title", OneNoteNs)).Any())
                 {
                     continue;
                 }
