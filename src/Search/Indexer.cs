@@ -258,7 +258,7 @@ namespace OneNoteSearch.Search {
                     || code == 0x800706BFu // RPC_S_CALL_FAILED_DNE
                     || code == 0x80010108u // RPC_E_DISCONNECTED
                     || code == 0x80010007u // RPC_E_SERVER_DIED
-                    || code == 0x80010008u // RPC_E_SERVER_DIED_DNE
+                    || code == 0x80010012u // RPC_E_SERVER_DIED_DNE
                     || code == 0x800401FDu))) // CO_E_OBJNOTCONNECTED
                 _reconnectRequired = true;
             Logging.Logger.Error("Indexer read failed", ex);
