@@ -166,14 +166,14 @@ namespace OneNoteSearch.Search
                 bool inTitle = matcher.TryMatch(titleUpper, needle, out _, out _);
 
                 bool inText = false;
-                int firstHit = 0;
+                int hitCount = 0;
                 const int maxCountedOccurrences = 5;
                 if (!inTitle)
                 {
                     int searchFrom = 0;
                     // Counts occurrences without overlap and stops at 5, so repeating a word
                     // cannot outscore a title hit. "AA" in "AAAA" counts 2.
-                    while (firstHit < maxCountedOccurrences && searchFrom <= textUpper.Length - needle.Length)
+                    while (hitCount < maxCountedOccurrences && searchFrom <= textUpper.Length - needle.Length)
                     {
                         int occurrence = textUpper.IndexOf(needle, searchFrom, StringComparison.Ordinal);
                         if (occurrence < 0)
@@ -181,7 +181,7 @@ namespace OneNoteSearch.Search
                             break;
                         }
 
-                        firstHit++;
+                        hitCount++;
                         inText = true;
                         searchFrom = occurrence + needle.Length;
                     }
@@ -194,7 +194,7 @@ namespace OneNoteSearch.Search
 
                 // A body-only term scores 1 to 5 by occurrences, and a quoted term doubles it. A
                 // term found 3 times in the body scores 3, or 6 quoted.
-                double termScore = inTitle ? 10.0 : Math.Min(firstHit, maxCountedOccurrences);
+                double termScore = inTitle ? 10.0 : Math.Min(hitCount, maxCountedOccurrences);
                 if (inTitle)
                 {
                     titleHit = true;
