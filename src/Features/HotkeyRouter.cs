@@ -110,10 +110,6 @@ namespace OneNoteSearch.Features
                 spec = "Ctrl+Alt+F";
                 parsed = TryParseHotkey(spec, out mod, out vk);
             }
-            string specForRegistration = spec;
-            int modForRegistration = mod;
-            int vkForRegistration = vk;
-            bool parseOk = parsed;
 
             UI.UiThread.Post(() =>
             {
@@ -136,17 +132,17 @@ namespace OneNoteSearch.Features
                     {
                         _window = new HotkeyWindow();
                         bool ok = false;
-                        if (parseOk)
+                        if (parsed)
                         {
                             // RegisterHotKey returns false when the combination is already held
                             // elsewhere. The spec is recorded only on success.
-                            ok = RegisterHotKey(_window.Handle, IdSearch, modForRegistration, vkForRegistration);
-                            if (ok) _registeredSpec = specForRegistration;
+                            ok = RegisterHotKey(_window.Handle, IdSearch, mod, vk);
+                            if (ok) _registeredSpec = spec;
                         }
                         if (!ok)
                         {
                             // Configured hotkey failed; fall back to Ctrl+Alt+Shift+F (alternate combo).
-                            Logging.Logger.Warn("HotkeyRouter: register '" + specForRegistration + "' failed, falling back to Ctrl+Alt+Shift+F");
+                            Logging.Logger.Warn("HotkeyRouter: register '" + spec + "' failed, falling back to Ctrl+Alt+Shift+F");
                             int fbMod, fbVk;
                             // If this also fails, the window stays with no hotkey and
                             // _registeredSpec stays null, so the log below shows an empty name.
@@ -251,8 +247,8 @@ namespace OneNoteSearch.Features
             if (key.Length == 1)
             {
                 char c = char.ToUpperInvariant(key[0]);
-                if (c >= 'A' && c <= 'Z') { vk = (int)c; return true; }
-                if (c >= '0' && c <= '9') { vk = (int)c; return true; } // VK_0..VK_9 == '0'..'9'
+                if (c >= 'A' && c <= 'Z') { vk = c; return true; }
+                if (c >= '0' && c <= '9') { vk = c; return true; } // VK_0..VK_9 == '0'..'9'
                 return false;
             }
 
