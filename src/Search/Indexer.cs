@@ -162,7 +162,7 @@ namespace OneNoteSearch.Search {
                 var xml = _source.GetHierarchy(_stop);
                 if (_stopping) return false;
                 var root = System.Xml.Linq.XDocument.Parse(xml).Root;
-                if (root == null || root.Name != System.Xml.Linq.XName.Get("Notebooks", "http://schemas.microsoft.com/office/onenote/2013/onenote"))
+                if (root == null || root.Name != System.Xml.Linq.XName.Get("Notebooks", OneNote.HierarchyReader.OneNs))
                     throw new InvalidDataException("Incomplete notebook hierarchy.");
                 var metas = OneNote.HierarchyReader.GetPages(xml);
                 // An empty hierarchy while pages are held is treated as a failed read, so the
